@@ -304,10 +304,12 @@ namespace XlsxUtil
 
                 //Read the sheet as a dictionary of cell names and image file path names.
                 Dictionary<String, string> d = ReadExcelFileDOM(sTempDocument, sWorksheet, sSelection, wisrd, rvrs);
-                // Nothing to extract, so the result stays empty; this return skips the deletion
-                // that happens further down.
+                // Nothing to extract, so the result stays empty.
                 if( d == null || d.Count <= 0)
+                {
+                    File.Delete(sTempDocument);
                     return ret;
+                }
 
                 // Opens the temporary copy a second time because the rich-data parts must be
                 // parsed first: the dictionary from ReadExcelFileDOM decides which media entries
