@@ -332,8 +332,10 @@ namespace XlsxUtil
                                 if (s1 != null && s1.Length > 0 && string.Compare(s1, @"/" + entry.FullName) == 0)
                                 {
                                     // Tries suffixes _0 to _999 for the output name; an
-                                    // IOException moves on to the next suffix, any other exception
-                                    // gives up on this cell, and a successful copy stops the loop.
+                                    // IOException moves on to the next suffix while the output
+                                    // folder exists, any other error reaches the outer catch and
+                                    // comes back as a "***" message, and a successful copy stops
+                                    // the loop.
                                     for (int l = 0; l < 1000; l++)
                                     {
                                         string sNewImagePath = Path.Combine(sOutputDir,
@@ -344,7 +346,8 @@ namespace XlsxUtil
                                             {
                                                 if (FileStream.CanWrite)
                                                 {
-                                                    entry.Open().CopyTo(FileStream);
+                                                    using (Stream entryStream = entry.Open())
+                                                        entryStream.CopyTo(FileStream);
                                                     // Each result is "address*path|", so the returned
                                                     // string always ends with a trailing "|" when
                                                     // anything was saved.
@@ -353,13 +356,9 @@ namespace XlsxUtil
                                                 }
                                             }
                                         }
-                                        catch (IOException)
+                                        catch (IOException) when (Directory.Exists(sOutputDir))
                                         {
                                             // file io exception
-                                        }
-                                        catch (Exception)
-                                        {
-                                            break;
                                         }
                                     }
                                     continue;

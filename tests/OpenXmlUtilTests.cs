@@ -71,11 +71,10 @@ namespace XlsxUtil.Tests
         }
 
         [Fact]
-        public void MissingFileGivesErrorMessage()
+        public void MissingFileOrOutputFolderGivesErrorMessage()
         {
-            string ret = OpenXmlUtil.GetImagesPathsPlacedInCell(Path.Combine(NewFolder(), "missing.xlsx"), "Sheet1", null, NewFolder());
-
-            Assert.StartsWith("***", ret);
+            Assert.StartsWith("***", OpenXmlUtil.GetImagesPathsPlacedInCell(Path.Combine(NewFolder(), "missing.xlsx"), "Sheet1", null, NewFolder()));
+            Assert.StartsWith("***", OpenXmlUtil.GetImagesPathsPlacedInCell(Workbook, "Sheet1", null, Path.Combine(NewFolder(), "missing")));
         }
     }
 }
