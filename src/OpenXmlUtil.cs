@@ -141,8 +141,8 @@ namespace XlsxUtil
                 string sid = sheet?.Id;
 
                 WorksheetPart wsPart =(WorksheetPart)wbPart.GetPartById(sid);
-                var d = wbPart.RdRichValueParts.First();
-                var m = wbPart.CT_RdRichValueStructureParts.First();
+                var richValuePart = wbPart.RdRichValueParts.First();
+                var richValueStructurePart = wbPart.CT_RdRichValueStructureParts.First();
                 OpenXmlPart wi = null;
                 OpenXmlPart rdi = null;
                 foreach (var p in wbPart.Parts)
@@ -176,10 +176,10 @@ namespace XlsxUtil
                                 // "v" attribute of the block's first record is used as a 0-based
                                 // index into the rich values.
                                 var vmi = vm.ChildElements[(int)c.ValueMetaIndex.Value - 1].FirstChild.GetAttribute("v", "");
-                                var rv = d.RichValueData.Elements<RichValue>().ElementAt<RichValue>(Int32.Parse(vmi.Value));                             
+                                var rv = richValuePart.RichValueData.Elements<RichValue>().ElementAt<RichValue>(Int32.Parse(vmi.Value));                             
                                 // The rich value's S attribute selects its structure, whose type
                                 // tells web images apart from local images.
-                                var rvs = m.RichValueStructures.Elements<RichValueStructure>().ElementAt<RichValueStructure>((int)rv.S.Value);  
+                                var rvs = richValueStructurePart.RichValueStructures.Elements<RichValueStructure>().ElementAt<RichValueStructure>((int)rv.S.Value);  
 
                                 if (string.Compare(rvs.T.ToString(), "_webImage", true) == 0)
                                 {
@@ -303,9 +303,9 @@ namespace XlsxUtil
                 }
 
                 //Read the sheet as a dictionary of cell names and image file path names.
-                Dictionary<String, string> d = ReadExcelFileDOM(sTempDocument, sWorksheet, sSelection, wisrd, rvrs);
+                Dictionary<string, string> dimages = ReadExcelFileDOM(sTempDocument, sWorksheet, sSelection, wisrd, rvrs);
                 // Nothing to extract, so the result stays empty.
-                if( d == null || d.Count <= 0)
+                if( dimages == null || dimages.Count <= 0)
                 {
                     File.Delete(sTempDocument);
                     return ret;
@@ -321,15 +321,15 @@ namespace XlsxUtil
                     {
                         if (entry.FullName.StartsWith("xl/media/") )
                         {
-                            foreach (KeyValuePair<string, string> kv in d)
+                            foreach (KeyValuePair<string, string> kv in dimages)
                             {
                                 string sCellAddr = kv.Key;
-                                string s1 = kv.Value;
+                                string sImageUri = kv.Value;
 
                                 // Part URIs from the package start with a slash while zip entry
                                 // names do not, so "/" is prepended before the exact,
                                 // case-sensitive comparison.
-                                if (s1 != null && s1.Length > 0 && string.Compare(s1, @"/" + entry.FullName) == 0)
+                                if (sImageUri != null && sImageUri.Length > 0 && string.Compare(sImageUri, @"/" + entry.FullName) == 0)
                                 {
                                     // Tries suffixes _0 to _999 for the output name; an
                                     // IOException moves on to the next suffix while the output
@@ -342,12 +342,12 @@ namespace XlsxUtil
                                         Path.GetFileNameWithoutExtension(sWorkbookPath) + "_" + sWorksheet + "_" + sCellAddr + "_" + l.ToString() + Path.GetExtension(entry.FullName));
                                         try
                                         {
-                                            using (FileStream FileStream = new FileStream(sNewImagePath, FileMode.Create, FileAccess.Write))
+                                            using (FileStream fileStream = new FileStream(sNewImagePath, FileMode.Create, FileAccess.Write))
                                             {
-                                                if (FileStream.CanWrite)
+                                                if (fileStream.CanWrite)
                                                 {
                                                     using (Stream entryStream = entry.Open())
-                                                        entryStream.CopyTo(FileStream);
+                                                        entryStream.CopyTo(fileStream);
                                                     // Each result is "address*path|", so the returned
                                                     // string always ends with a trailing "|" when
                                                     // anything was saved.
