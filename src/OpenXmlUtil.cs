@@ -38,8 +38,7 @@ namespace XlsxUtil
                 return false;
 
             sAddr = sAddr.Replace("$", "");
-            int i = 0;
-            for (i = 0; i < sAddr.Length; ++i)
+            for (int i = 0; i < sAddr.Length; ++i)
             {
                 char c = sAddr[i];
                 if (!char.IsLetterOrDigit(c))
@@ -176,10 +175,10 @@ namespace XlsxUtil
                                 // "v" attribute of the block's first record is used as a 0-based
                                 // index into the rich values.
                                 var vmi = vm.ChildElements[(int)c.ValueMetaIndex.Value - 1].FirstChild.GetAttribute("v", "");
-                                var rv = richValuePart.RichValueData.Elements<RichValue>().ElementAt<RichValue>(Int32.Parse(vmi.Value));                             
+                                var rv = richValuePart.RichValueData.Elements<RichValue>().ElementAt(Int32.Parse(vmi.Value));                             
                                 // The rich value's S attribute selects its structure, whose type
                                 // tells web images apart from local images.
-                                var rvs = richValueStructurePart.RichValueStructures.Elements<RichValueStructure>().ElementAt<RichValueStructure>((int)rv.S.Value);  
+                                var rvs = richValueStructurePart.RichValueStructures.Elements<RichValueStructure>().ElementAt((int)rv.S.Value);  
 
                                 if (string.Compare(rvs.T.ToString(), "_webImage", true) == 0)
                                 {
@@ -194,7 +193,7 @@ namespace XlsxUtil
                                             // relationship id that is resolved against the
                                             // relationships of the rdRichValueWebImage part.
                                             int posIndex= Int32.Parse(rv.ChildElements[0].InnerText);
-                                            var wisd = wisrd.ChildElements.ElementAt<DocumentFormat.OpenXml.OpenXmlElement>(posIndex) as WebImageSupportingRichData;
+                                            var wisd = wisrd.ChildElements.ElementAt(posIndex) as WebImageSupportingRichData;
                                             if (wisd == null)
                                                 continue;
                                             string sv = wi.Parts.FirstOrDefault(s => s.RelationshipId.Equals(wisd.BlipWebImageSupportingRichDataRelationship.Id)).OpenXmlPart.Uri.ToString();
@@ -214,7 +213,7 @@ namespace XlsxUtil
                                         if (rvrs != null)
                                         {
                                             int posIndex = Int32.Parse(rv.ChildElements[0].InnerText);
-                                            var rvst = rvrs.ChildElements.ElementAt<DocumentFormat.OpenXml.OpenXmlElement>(posIndex) as Msorvt.RichValueRelRelationship;                                
+                                            var rvst = rvrs.ChildElements.ElementAt(posIndex) as Msorvt.RichValueRelRelationship;                                
                                             if (rvst != null)
                                             {
                                                 string sv = rdi.Parts.FirstOrDefault(s => s.RelationshipId.Equals(rvst.Id)).OpenXmlPart.Uri.ToString();
@@ -265,7 +264,7 @@ namespace XlsxUtil
             {
                 // Works on a temporary copy so the source file can be read while it is open
                 // elsewhere. The copy is deleted on every path that returns past this point.
-                sTempDocument = System.IO.Path.GetTempFileName();
+                sTempDocument = Path.GetTempFileName();
                 File.Copy(sWorkbookPath, sTempDocument, true);
                 
                 using (ZipArchive archiver = new ZipArchive(
